@@ -1045,6 +1045,7 @@ namespace UrgLidar
                 }
                 else
                 {
+                    decode_ibyte++; // step over the '&'
                     if (decode_ibyte + 3 > frameLimit)
                     {
                         data_length = i + 1;
@@ -1058,6 +1059,7 @@ namespace UrgLidar
                     }
                     else
                     {
+                        decode_ibyte++; // step over the '&'
                         if (decode_ibyte + 3 > frameLimit)
                         {
                             data_length = i + 2;
@@ -1116,6 +1118,7 @@ namespace UrgLidar
                 }
                 else
                 {
+                    decode_ibyte++; // step over the '&'
                     if (decode_ibyte + 6 > frameLimit)
                     {
                         data_length = i + 2;
@@ -1131,6 +1134,7 @@ namespace UrgLidar
                     }
                     else
                     {
+                        decode_ibyte++; // step over the '&'
                         if (decode_ibyte + 6 > frameLimit)
                         {
                             data_length = i + 4;

@@ -65,7 +65,7 @@ namespace RotaryStage
 
         public RotaryStageResult OpenNetwork(string ip, string port, int baud, int timeout_ms = 100)
         {
-            if (connect_type > (int)RS_CONNECT_TYPE.NONE)
+            if (connect_type > (int)RsConnectType.CONNECT_OFFLINE)
                 return RotaryStageResult.RET_REOPEN_CANCEL;
 
             pmc_timeout = timeout_ms;
@@ -90,7 +90,7 @@ namespace RotaryStage
                 PingReply pinf = ping.Send(ipadd, ping_timeout);
                 if (pinf.Status != IPStatus.Success) return RotaryStageResult.RET_DTU_PING_FAIL;
 
-                connect_type = (int)RS_CONNECT_TYPE.TCP;
+                connect_type = (int)RsConnectType.CONNECT_NET_TCP;
                 TcpConnection = new TcpClient();
                 TcpConnection.NoDelay = true;
                 TcpConnection.Connect(ipadd, portnum);
@@ -113,10 +113,10 @@ namespace RotaryStage
 
         public RotaryStageResult OpenComport(string comp, int baud, int timeout_ms = 100)
         {
-            if (connect_type > (int)RS_CONNECT_TYPE.NONE)
+            if (connect_type > (int)RsConnectType.CONNECT_OFFLINE)
                 return RotaryStageResult.RET_REOPEN_CANCEL;
 
-            connect_type = (int)RS_CONNECT_TYPE.RS232;
+            connect_type = (int)RsConnectType.CONNECT_COM_PORT;
             pmc_timeout = timeout_ms;
             try
             {
@@ -290,7 +290,7 @@ namespace RotaryStage
         {
             get
             {
-                return (connect_type > (int)RS_CONNECT_TYPE.NONE) && (address_pmc > 0);
+                return (connect_type > (int)RsConnectType.CONNECT_OFFLINE) && (address_pmc > 0);
             }
         }
 
@@ -298,10 +298,10 @@ namespace RotaryStage
         {
             get
             {
-                if (_connect_type == (int)RS_CONNECT_TYPE.TCP && !TcpConnection.Connected ||
-                    _connect_type == (int)RS_CONNECT_TYPE.RS232 && !ComConnection.IsOpen)
+                if (_connect_type == (int)RsConnectType.CONNECT_NET_TCP && !TcpConnection.Connected ||
+                    _connect_type == (int)RsConnectType.CONNECT_COM_PORT && !ComConnection.IsOpen)
                 {
-                    _connect_type = (int)RS_CONNECT_TYPE.NONE;
+                    _connect_type = (int)RsConnectType.CONNECT_OFFLINE;
                 }
                 return _connect_type;
             }
@@ -310,7 +310,7 @@ namespace RotaryStage
                 _connect_type = value;
             }
         }
-        private int _connect_type = (int)RS_CONNECT_TYPE.NONE;
+        private int _connect_type = (int)RsConnectType.CONNECT_OFFLINE;
 
         public int address_pmc { get; private set; }
         public string dtuip_comport { get; private set; }
@@ -1113,7 +1113,7 @@ namespace RotaryStage
             ts_0 = fake_ts;
             reply = new byte[FRAMESIZE];
 
-            if (connect_type == (int)RS_CONNECT_TYPE.NONE)
+            if (connect_type == (int)RsConnectType.CONNECT_OFFLINE)
                 return RotaryStageResult.RET_NOT_CONNECTED;
             if (address < 0)
                 return RotaryStageResult.RET_ADDRESS_ERR;
@@ -1140,7 +1140,7 @@ namespace RotaryStage
             if (bPmcIO) return RotaryStageResult.RET_IO_CONFLICT;
             bPmcIO = true;
 
-            if (connect_type == (int)RS_CONNECT_TYPE.RS232)
+            if (connect_type == (int)RsConnectType.CONNECT_COM_PORT)
             {
                 // Send PMC Command int RS232 Protocol                
                 try
@@ -1183,7 +1183,7 @@ namespace RotaryStage
                     return RotaryStageResult.RET_ADDRESS_ERR;
                 }
             }
-            else if (connect_type == (int)RS_CONNECT_TYPE.TCP)
+            else if (connect_type == (int)RsConnectType.CONNECT_NET_TCP)
             {
                 // Send PMC command in TCP protocol
                 try
