@@ -10,7 +10,7 @@ using System.Threading;
 
 namespace Stubs
 {
-    public class Display3DStub
+    public class Display3DStub : TcpStandIn
     {
         public class Cloud
         {
@@ -29,35 +29,13 @@ namespace Stubs
         }
 
         public readonly List<Cloud> Clouds = new List<Cloud>();
-        private readonly TcpListener listener;
 
         public Display3DStub(int port)
+            : base(port)
         {
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            new Thread(Accept) { IsBackground = true }.Start();
         }
 
-        public void Stop()
-        {
-            listener.Stop();
-        }
-
-        private void Accept()
-        {
-            try
-            {
-                while (true)
-                {
-                    TcpClient client = listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
-                }
-            }
-            catch (SocketException) { }
-            catch (ObjectDisposedException) { }
-        }
-
-        private void Serve(TcpClient client)
+        protected override void Serve(TcpClient client)
         {
             var cloud = new Cloud();
             lock (Clouds) Clouds.Add(cloud);

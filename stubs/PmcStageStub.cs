@@ -11,9 +11,8 @@ using System.Threading;
 
 namespace Stubs
 {
-    public class PmcStageStub
+    public class PmcStageStub : TcpStandIn
     {
-        private readonly TcpListener listener;
         private byte address;
         private uint microStep = 16, velocity = 800, maxCurrent = 2000, startVelocity, stopVelocity, accCoef, decCoef;
         private uint gpio, baud = 9600;
@@ -24,33 +23,12 @@ namespace Stubs
         private readonly Stopwatch t0 = new Stopwatch();
 
         public PmcStageStub(int port, byte address = 1)
+            : base(port)
         {
             this.address = address;
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            new Thread(Accept) { IsBackground = true }.Start();
         }
 
-        public void Stop()
-        {
-            listener.Stop();
-        }
-
-        private void Accept()
-        {
-            try
-            {
-                while (true)
-                {
-                    TcpClient client = listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
-                }
-            }
-            catch (SocketException) { }
-            catch (ObjectDisposedException) { }
-        }
-
-        private void Serve(TcpClient client)
+        protected override void Serve(TcpClient client)
         {
             NetworkStream stream = client.GetStream();
             var frame = new byte[8];

@@ -12,25 +12,17 @@ using System.Threading;
 
 namespace Stubs
 {
-    public class UrgLidarStub
+    public class UrgLidarStub : TcpStandIn
     {
         public const int DMIN = 23, DMAX = 60000, ARES = 1440, AMIN = 0, AMAX = 1080, AFRT = 540, SCAN = 2400;
         // The room in the scan plane, in mm from the LiDAR: u forward, v up
         public const int FrontWall = 3000, BackWall = 2000, Floor = 1200, Ceiling = 1800;
 
-        private readonly TcpListener listener;
         private readonly Stopwatch clock = Stopwatch.StartNew();
 
         public UrgLidarStub(int port)
+            : base(port)
         {
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            new Thread(Accept) { IsBackground = true }.Start();
-        }
-
-        public void Stop()
-        {
-            listener.Stop();
         }
 
         /// <summary>Distance in mm that the scene gives at a step.</summary>
@@ -55,23 +47,14 @@ namespace Stubs
             return step % 10 == 0;
         }
 
+        protected override void Serve(TcpClient client)
+        {
+            new Session(this, client).Serve();
+        }
+
         private int Time()
         {
             return (int)(clock.ElapsedMilliseconds & 0xFFFFFF);
-        }
-
-        private void Accept()
-        {
-            try
-            {
-                while (true)
-                {
-                    TcpClient client = listener.AcceptTcpClient();
-                    new Thread(() => new Session(this, client).Serve()) { IsBackground = true }.Start();
-                }
-            }
-            catch (SocketException) { }
-            catch (ObjectDisposedException) { }
         }
 
         private class Session

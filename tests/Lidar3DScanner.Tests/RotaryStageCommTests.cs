@@ -10,12 +10,6 @@ namespace Lidar3DScanner.Tests
     {
         const int Port = 24002;
 
-        static void WaitHalt(RotaryStageComm pmc)
-        {
-            Assert.True(Pump(() => pmc.move_status > RsMotionStatus.MOT_HALT, 1000));
-            Assert.True(Pump(() => pmc.move_status <= RsMotionStatus.MOT_HALT, 20000));
-        }
-
         [Fact]
         public void MovesEstimatesAndSetsTheController()
         {
@@ -30,12 +24,12 @@ namespace Lidar3DScanner.Tests
 
                 // step move: reaches the target, and the estimate follows the motion
                 Assert.Equal(RotaryStageResult.RET_SUCCESS, pmc.StartMoveAngle(10, 5, out double ts));
-                Assert.Equal(RotaryStageResult.RET_ON_MOVING, Pump(() => pmc.stage_speed != 0, 1000) ?
-                    pmc.StartMoveStep(10, 100, out double ts2) : RotaryStageResult.RET_SUCCESS);
-                WaitHalt(pmc);
+                Assert.True(Pump(() => pmc.stage_speed != 0, 1000));
+                Assert.Equal(RotaryStageResult.RET_ON_MOVING, pmc.StartMoveStep(10, 100, out double ts2));
+                Assert.True(Pump(() => pmc.move_status <= RsMotionStatus.MOT_HALT));
                 Assert.Equal(RsMotionStatus.MOT_HALT_REACHED, pmc.move_status);
                 Assert.Equal(5, pmc.PmcCurrentAngle, 2);
-                Assert.Equal(2.5, pmc.EstimateAngle(ts + 250), 0);
+                Assert.InRange(pmc.EstimateAngle(ts + 250), 2.2, 2.8);
                 Assert.Equal(RotaryStageResult.RET_SUCCESS, pmc.GetStatusReg2(out uint st2));
                 Assert.Equal(0x10u, st2 & 0x10);    // clockwise
 

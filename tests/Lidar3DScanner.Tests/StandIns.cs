@@ -16,7 +16,7 @@ namespace Lidar3DScanner.Tests
     /// <summary>The stand-ins of stubs/ on 127.0.0.1, started once, and helpers to drive the window's controls.</summary>
     static class StandIns
     {
-        public const int LidarPort = 20940, StagePort = 24001;
+        public static readonly int LidarPort = 20940, StagePort = 24001;
         static readonly UrgLidarStub lidar = new UrgLidarStub(LidarPort);
         static readonly PmcStageStub stage = new PmcStageStub(StagePort, 1);
         public static readonly string WorkDir = Path.Combine(Path.GetTempPath(), "lidar3d-tests-" + Process.GetCurrentProcess().Id);

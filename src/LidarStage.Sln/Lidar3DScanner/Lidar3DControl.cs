@@ -163,8 +163,8 @@ namespace Lidar3DScanner
         /// </summary>
         public void AbortScan()
         {
-            pmc.AbortMove();
             bAbort = true;
+            pmc.AbortMove();
             if (scanThread != null)
                 scanThread.Join();
             scanThread = null;
@@ -202,6 +202,8 @@ namespace Lidar3DScanner
             }
 
             status = LiDAR3D_STATUS.LiDAR3D_STATUS_DONE;
+            if (bAbort)
+                pmc.AbortMove();    // 急停时可能刚发出的运动指令
             ReadFrames(double.MaxValue);
             lidar.SwitchLaserOff();
             CloseOutput();
@@ -274,7 +276,7 @@ namespace Lidar3DScanner
                 lidar.CloseConnection();
                 return UrgLidarResult.RET_SUCCESS;
             }
-            if (IPAddress.TryParse(textLidarAddr.Text, out IPAddress ip))
+            if (IPAddress.TryParse(textLidarAddr.Text, out _))
                 return lidar.OpenNetwork(textLidarAddr.Text, textLidarPort.Text);
             int.TryParse(textLidarPort.Text, out int baud);
             return lidar.OpenComport(textLidarAddr.Text, baud);
@@ -291,11 +293,13 @@ namespace Lidar3DScanner
                 return RotaryStageResult.RET_SUCCESS;
             }
             RotaryStageResult res;
-            int.TryParse(textStagePort.Text, out int baud);
-            if (IPAddress.TryParse(textStageAddr.Text, out IPAddress ip))
+            if (IPAddress.TryParse(textStageAddr.Text, out _))
                 res = pmc.OpenNetwork(textStageAddr.Text, textStagePort.Text, 9600);    // DTU 串口侧的波特率
             else
+            {
+                int.TryParse(textStagePort.Text, out int baud);
                 res = pmc.OpenComport(textStageAddr.Text, baud);
+            }
             if (res == RotaryStageResult.RET_SUCCESS)
             {
                 byte.TryParse(textPmcAddr.Text, out byte address);
