@@ -14,8 +14,8 @@ namespace Stubs
     public class PmcStageStub : TcpStandIn
     {
         private byte address;
-        private uint microStep = 16, velocity = 800, maxCurrent = 2000, startVelocity, stopVelocity, accCoef, decCoef;
-        private uint gpio, baud = 9600;
+        private uint microStep = 16, velocity = 800, maxCurrent = 2000, accCoef;
+        private uint gpio;
         private int direction = 1;
         private int pos, pos0;
         private long steps;          // steps of the current move, -1 in velocity mode
@@ -76,18 +76,13 @@ namespace Stubs
                 case 'R': return 41162;
                 case 'e': maxCurrent = param; break;
                 case 'n': return maxCurrent;
-                case 'L': startVelocity = param; break;
-                case 'S': stopVelocity = param; break;
                 case 'u': accCoef = param; break;
                 case 'r': return accCoef;
-                case 'o': decCoef = param; break;
                 case 'j': Position(); return (moving ? 1u : 0) | (moving && steps < 0 ? 2u : 0);
                 case 'O': return direction > 0 ? 0x10u : 0;
                 case 'y': gpio = param; break;
                 case 'x': return gpio;
                 case 'w': address = (byte)param; break;
-                case 'V': baud = param; break;
-                case 't': break;
             }
             return 0;
         }
