@@ -48,8 +48,8 @@ namespace Lidar3DScanner.Tests
                 Assert.Equal(5u, gpio);
                 pmc.PmcMaxCurrent = 100;
                 Assert.Equal(400u, pmc.PmcMaxCurrent);    // clamped to 400..4000
-                Assert.True(pmc.SetPmcSpeedCurve(1000, 900, 3, 2));
-                Assert.Equal(3u, pmc.PmcAccCoef);
+                Assert.True(pmc.SetPmcSpeedCurve(10, 5000, 9, 7));    // kept as limited and sent
+                Assert.Equal(new uint[] { 65, 3000, 5, 5 }, new[] { pmc.PmcStartVelocity, pmc.PmcStopVelocity, pmc.PmcAccCoef, pmc.PmcDecCoef });
                 double angle = pmc.PmcCurrentAngle;
                 pmc.PmcMicroStep = 8;
                 Assert.Equal(8u, pmc.PmcMicroStep);
@@ -60,6 +60,30 @@ namespace Lidar3DScanner.Tests
 
                 Assert.Equal(RotaryStageResult.RET_SUCCESS, pmc.SetAddress(2));
                 Assert.Equal(RotaryStageResult.RET_ADDRESS_ERR, pmc.GetStatusReg1(out st1));    // address 1 answers no more
+            }
+            finally
+            {
+                pmc.CloseConnection();
+                stub.Stop();
+            }
+        }
+
+        [Fact]
+        public void MovesEndOnTheNearestMicroStep()
+        {
+            var stub = new PmcStageStub(Port + 1, 1);
+            var pmc = new RotaryStageComm();
+            try
+            {
+                Assert.Equal(RotaryStageResult.RET_SUCCESS, pmc.OpenNetwork("127.0.0.1", (Port + 1).ToString(), 9600));
+                Assert.Equal(RotaryStageResult.RET_SUCCESS, pmc.InitPmc(1));
+                foreach (var (angle, pos) in new[] { (2.01, 1608), (0.0, 0) })    // 2.01 * 16 / 0.02 = 1607.9999...
+                {
+                    Assert.Equal(RotaryStageResult.RET_SUCCESS, pmc.StartMoveTo(20, angle, out double ts));
+                    Assert.True(Pump(() => pmc.stage_speed != 0, 1000));
+                    Assert.True(Pump(() => pmc.move_status <= RsMotionStatus.MOT_HALT));
+                    Assert.Equal(pos, pmc.PmcCurrentPos);
+                }
             }
             finally
             {

@@ -77,6 +77,12 @@ namespace Lidar3DScanner.Tests
             Assert.Equal(ht + 1000, lidar.LocalizeLidarTime(lt + 1000 - 0x1000000, ht + 1000), 3);    // 24-bit wrap
             Assert.True(lidar.TestIOTime(3) > 0);
 
+            Thread.Sleep(500);    // the clock rate is measured from the first synchronisation at opening
+            Assert.Equal(UrgLidarResult.RET_SUCCESS, lidar.SwitchTimeMode(true));
+            Assert.Equal(UrgLidarResult.RET_SUCCESS, lidar.SynchronizeLidarClockTime(out lt, out ht));
+            Assert.Equal(UrgLidarResult.RET_SUCCESS, lidar.SwitchTimeMode(false));
+            Assert.InRange(lidar.K_Lidar2Host, 0.95, 1.05);    // the stand-in's clock runs at the host's rate
+
             lidar.Reset();
             Assert.Equal(UrgLidarStatus.STATUS_IDLE, lidar.LidarCurrentStatus);
 

@@ -208,6 +208,8 @@ namespace UrgLidar
             SwitchTimeMode(false);
             //
             if (res != UrgLidarResult.RET_SUCCESS) return res;
+            HostTime_init = timet_host;
+            LidarTime_init = timet_Lidar;
             //
             TestIOTime(3);
             return UrgLidarResult.RET_SUCCESS;

@@ -404,7 +404,7 @@ namespace RotaryStage
                 else if (value > 3000) p = 3000;
                 RotaryStageResult result = SetStartVelocity(p);
                 if (result == RotaryStageResult.RET_SUCCESS)
-                    _StartVelocity = value;
+                    _StartVelocity = p;
             }
         }
 
@@ -418,7 +418,7 @@ namespace RotaryStage
                 else if (value > 3000) p = 3000;
                 RotaryStageResult result = SetStopVelocity(p);
                 if (result == RotaryStageResult.RET_SUCCESS)
-                    _StopVelocity = value;
+                    _StopVelocity = p;
             }
         }
 
@@ -431,7 +431,7 @@ namespace RotaryStage
                 if (value > 5) p = 5;
                 RotaryStageResult result = SetAccCoef(p);
                 if (result == RotaryStageResult.RET_SUCCESS)
-                    _AccCoef = value;
+                    _AccCoef = p;
             }
         }
         public uint PmcDecCoef
@@ -443,7 +443,7 @@ namespace RotaryStage
                 if (value > 5) p = 5;
                 RotaryStageResult result = SetDecCoef(p);
                 if (result == RotaryStageResult.RET_SUCCESS)
-                    _DecCoef = value;
+                    _DecCoef = p;
             }
         }
 
@@ -521,7 +521,7 @@ namespace RotaryStage
             move_angle_start = this.PmcCurrentAngle;
             move_angle_target = this.PmcCurrentAngle + angle;
 
-            uint StepNum = (uint)(Math.Abs(angle) * PmcMicroStep / StepAngle);
+            uint StepNum = (uint)Math.Round(Math.Abs(angle) * PmcMicroStep / StepAngle);
 
             if (angle < 0)
             {
