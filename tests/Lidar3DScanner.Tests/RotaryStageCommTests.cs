@@ -22,6 +22,15 @@ namespace Lidar3DScanner.Tests
                 Assert.True(pmc.commtime_avg > 0);    // TestCommTime ran
                 Assert.Equal(16u, pmc.PmcMicroStep);
 
+                // absolute moves end on the nearest micro step: 2.01 * 16 / 0.02 = 1607.9999...
+                foreach (var (target, pos) in new[] { (2.01, 1608), (0.0, 0) })
+                {
+                    Assert.Equal(RotaryStageResult.RET_SUCCESS, pmc.StartMoveTo(20, target, out double tsTo));
+                    Assert.True(Pump(() => pmc.stage_speed != 0, 1000));
+                    Assert.True(Pump(() => pmc.move_status <= RsMotionStatus.MOT_HALT));
+                    Assert.Equal(pos, pmc.PmcCurrentPos);
+                }
+
                 // step move: reaches the target, and the estimate follows the motion
                 Assert.Equal(RotaryStageResult.RET_SUCCESS, pmc.StartMoveAngle(10, 5, out double ts));
                 Assert.True(Pump(() => pmc.stage_speed != 0, 1000));
@@ -60,30 +69,6 @@ namespace Lidar3DScanner.Tests
 
                 Assert.Equal(RotaryStageResult.RET_SUCCESS, pmc.SetAddress(2));
                 Assert.Equal(RotaryStageResult.RET_ADDRESS_ERR, pmc.GetStatusReg1(out st1));    // address 1 answers no more
-            }
-            finally
-            {
-                pmc.CloseConnection();
-                stub.Stop();
-            }
-        }
-
-        [Fact]
-        public void MovesEndOnTheNearestMicroStep()
-        {
-            var stub = new PmcStageStub(Port + 1, 1);
-            var pmc = new RotaryStageComm();
-            try
-            {
-                Assert.Equal(RotaryStageResult.RET_SUCCESS, pmc.OpenNetwork("127.0.0.1", (Port + 1).ToString(), 9600));
-                Assert.Equal(RotaryStageResult.RET_SUCCESS, pmc.InitPmc(1));
-                foreach (var (angle, pos) in new[] { (2.01, 1608), (0.0, 0) })    // 2.01 * 16 / 0.02 = 1607.9999...
-                {
-                    Assert.Equal(RotaryStageResult.RET_SUCCESS, pmc.StartMoveTo(20, angle, out double ts));
-                    Assert.True(Pump(() => pmc.stage_speed != 0, 1000));
-                    Assert.True(Pump(() => pmc.move_status <= RsMotionStatus.MOT_HALT));
-                    Assert.Equal(pos, pmc.PmcCurrentPos);
-                }
             }
             finally
             {
