@@ -67,8 +67,13 @@ namespace Lidar3DScanner.Tests
                 Assert.Equal(RotaryStageResult.RET_SUCCESS, pmc.SaveAllPara());
                 Assert.True(pmc.TestCommTime(2) > 0);
 
+                // the address changes during a move: address 1 answers no more, and the move ends with the connection
+                Assert.Equal(RotaryStageResult.RET_SUCCESS, pmc.StartMoveAngle(10, 90, out ts));
+                Assert.True(Pump(() => pmc.stage_speed != 0, 1000));
                 Assert.Equal(RotaryStageResult.RET_SUCCESS, pmc.SetAddress(2));
-                Assert.Equal(RotaryStageResult.RET_ADDRESS_ERR, pmc.GetStatusReg1(out st1));    // address 1 answers no more
+                Assert.True(Pump(() => pmc.GetStatusReg1(out st1) == RotaryStageResult.RET_ADDRESS_ERR, 1000));
+                pmc.CloseConnection();
+                Assert.True(Pump(() => pmc.move_status == RsMotionStatus.MOT_HALT, 1000));
             }
             finally
             {

@@ -79,6 +79,7 @@ namespace Lidar3DScanner.Tests
                 Assert.True(c.StartScan());
                 Assert.False(c.StartScan());    // already scanning
                 Assert.False(c.InitDataSource(3, true, false));
+                Assert.Equal(0, c.SetCommands(ScanCmds, false, true));    // the scan keeps its commands and file
                 Assert.True(Pump(() => c.LidarStatus == 0, 20000));
                 Assert.Equal(0, c.pmc.PmcCurrentAngle, 2);
             }

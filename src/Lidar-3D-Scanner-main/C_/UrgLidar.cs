@@ -150,7 +150,7 @@ namespace UrgLidar
             ////
             try
             {
-                if (TcpConnection != null && TcpConnection.Connected)
+                if (TcpConnection != null)
                 {
                     TcpConnection.Close();
                     TcpConnection = new TcpClient();
@@ -490,12 +490,15 @@ namespace UrgLidar
             //
             while (LidarCurrentStatus == UrgLidarStatus.STATUS_CONT_SCANNING)
             {
-                if (bReading)
+                lock (ReadingLock)
                 {
-                    Thread.Sleep(1);
-                    continue;
+                    if (bReading)
+                    {
+                        Thread.Sleep(1);
+                        continue;
+                    }
+                    bReading = true;
                 }
-                bReading = true;
                 res = ReadPacket(out string msg_reply, out string reply_status, out byte[] reply, out double trev);
                 bReading = false;
                 ////
@@ -536,6 +539,7 @@ namespace UrgLidar
         #region URG Command & Serial Functions
         # region URG Command Functions
         private bool bReading;
+        private readonly object ReadingLock = new object();
         public UrgLidarResult UrgStartMeasurement() 
         {
             UrgLidarResult res = UrgSendCmd("BM\n", out string reply_status, out byte[] reply, out double ts_0, out double ts_sent, out double trev );
@@ -778,8 +782,11 @@ namespace UrgLidar
                     Thread.Sleep(1);
                 }
             }
-            if (bReading) return UrgLidarResult.RET_IO_CONFLICT;
-            bReading = true;
+            lock (ReadingLock)
+            {
+                if (bReading) return UrgLidarResult.RET_IO_CONFLICT;
+                bReading = true;
+            }
             try
             {
                 if (CurrentConnectType == 1)
@@ -867,7 +874,7 @@ namespace UrgLidar
                             if (tail_rcvBuf >= RCVBUF_SIZE) tail_rcvBuf = 0;
                             if (head_rcvBuf == tail_rcvBuf)
                             {
-                                head_rcvBuf = (head_rcvBuf + 1) % PACKETBUF_SIZE;
+                                head_rcvBuf = (head_rcvBuf + 1) % RCVBUF_SIZE;
                                 break;
                             }
                         }
@@ -887,7 +894,7 @@ namespace UrgLidar
                             if (tail_rcvBuf >= RCVBUF_SIZE) tail_rcvBuf = 0;
                             if (head_rcvBuf == tail_rcvBuf)
                             {
-                                head_rcvBuf = (head_rcvBuf + 1) % PACKETBUF_SIZE;
+                                head_rcvBuf = (head_rcvBuf + 1) % RCVBUF_SIZE;
                                 break;
                             }
                         }

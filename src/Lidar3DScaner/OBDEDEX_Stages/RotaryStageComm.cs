@@ -156,7 +156,7 @@ namespace RotaryStage
 
             try
             {
-                if (TcpConnection != null && TcpConnection.Connected)
+                if (TcpConnection != null)
                 {
                     TcpConnection.Close();
                     TcpConnection = new TcpClient();
@@ -518,8 +518,7 @@ namespace RotaryStage
 
         public RotaryStageResult StartMoveAngle(double speed, double angle, out double ts)
         {
-            move_angle_start = this.PmcCurrentAngle;
-            move_angle_target = this.PmcCurrentAngle + angle;
+            double angle_start = this.PmcCurrentAngle;
 
             uint StepNum = (uint)Math.Round(Math.Abs(angle) * PmcMicroStep / StepAngle);
 
@@ -533,6 +532,11 @@ namespace RotaryStage
             }
 
             RotaryStageResult result = StartMoveStep(speed, StepNum, out ts);
+            if (result == RotaryStageResult.RET_SUCCESS)
+            {
+                move_angle_start = angle_start;
+                move_angle_target = angle_start + angle;
+            }
 
             return result;
         }
@@ -586,6 +590,7 @@ namespace RotaryStage
                     // update current pos
                     RotaryStageResult result = GetPmcCurrentPos(out long ts_0, out long ts_sent, out long ts_received);
                     ms_last = ms_now;
+                    if (result != RotaryStageResult.RET_SUCCESS) continue;
 
                     if (move_status == RsMotionStatus.MOT_ACCELATING)
                     {
@@ -620,7 +625,7 @@ namespace RotaryStage
                     Thread.Sleep((int)(this.rs_tracks_interval - interval));
                 }
                 
-            } while (this.stage_speed != 0);
+            } while (this.stage_speed != 0 && isReady);
 
             if (PmcCurrentPos == move_pos_target)
             {
@@ -1137,8 +1142,11 @@ namespace RotaryStage
                     Thread.Sleep(1);
                 }
             }
-            if (bPmcIO) return RotaryStageResult.RET_IO_CONFLICT;
-            bPmcIO = true;
+            lock (PmcIOLock)
+            {
+                if (bPmcIO) return RotaryStageResult.RET_IO_CONFLICT;
+                bPmcIO = true;
+            }
 
             if (connect_type == (int)RsConnectType.CONNECT_COM_PORT)
             {
@@ -1228,6 +1236,7 @@ namespace RotaryStage
         }
 
         private bool bPmcIO;
+        private readonly object PmcIOLock = new object();
         private SerialPort ComConnection;
         private TcpClient TcpConnection;
         private NetworkStream NetStream;

@@ -158,7 +158,9 @@ namespace Lidar3DScanner
                         outFile.Close();
                     }
                 }
-            } catch (Exception) { }
+            } catch (Exception ex) {
+                MessageBox.Show(ex.Message, "Error");
+            }
         }
         #endregion
 

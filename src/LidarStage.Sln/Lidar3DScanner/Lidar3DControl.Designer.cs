@@ -16,6 +16,7 @@ namespace Lidar3DScanner
             if (disposing)
             {
                 AbortScan();
+                CloseOutput();
                 lidar.CloseConnection();
                 pmc.CloseConnection();
             }

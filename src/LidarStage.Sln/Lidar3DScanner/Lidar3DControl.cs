@@ -103,9 +103,11 @@ namespace Lidar3DScanner
         /// <param name="cmds">3xN：角度(deg)，转速(deg/s)，0 绝对角度/1 相对角度。转速为0的指令被丢弃。</param>
         /// <param name="append">true 时追加到已有指令之后，否则替换</param>
         /// <param name="save_data">true 时保存数据到文件</param>
-        /// <returns>指令条数；未找到3D显示程序时为 -1（指令仍已设置）</returns>
+        /// <returns>指令条数；未找到3D显示程序时为 -1（指令仍已设置）；正在扫描时为 0，不作改变</returns>
         public int SetCommands(double[,] cmds, bool append, bool save_data)
         {
+            if (status != LiDAR3D_STATUS.LiDAR3D_STATUS_IDLE)
+                return 0;
             if (!append)
                 cmd_list.Clear();
             for (int i = 0; i < cmds.GetLength(1); i++)
@@ -242,7 +244,7 @@ namespace Lidar3DScanner
                     }
                     catch (IOException)
                     {
-                        output = null;    // 3D显示程序已断开
+                        CloseOutput();    // 3D显示程序已断开
                     }
                     points++;
                 }
