@@ -886,8 +886,8 @@ namespace RotaryStage
             RotaryStageResult result = this.GetStatusReg2(out uint st);
             if (result == RotaryStageResult.RET_SUCCESS)
             {
-                uint bit0 = st & 0x10;
-                _ClockwiseMotion = bit0 != 0;
+                uint bit4 = st & 0x10;
+                _ClockwiseMotion = bit4 != 0;
             }
             mov = _ClockwiseMotion;
             return result;

@@ -214,7 +214,7 @@ namespace RotaryStage
         private void DrawSpeedPlot(Graphics g) {
             BackColor = Color.Black;
             Color colorCyan = Color.Cyan, colorYellow = Color.Yellow;
-            Color colorGreen = Color.Orange;
+            Color colorOrange = Color.Orange;
             Color textColor = Color.White;
 
             if (bMoving)
@@ -270,7 +270,7 @@ namespace RotaryStage
             }
 
             // 绘制最大速度、最小速度
-            pen = new Pen(new SolidBrush(colorGreen), 1.0f);
+            pen = new Pen(new SolidBrush(colorOrange), 1.0f);
             pen.DashStyle = System.Drawing.Drawing2D.DashStyle.Dash;
             var yk1 = yT - SpeedMax * k1;
             g.DrawLine(pen, h0, (float)yk1, wR, (float)yk1);

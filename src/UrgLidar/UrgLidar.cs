@@ -65,12 +65,12 @@ namespace UrgLidar
             // Open the Network Connection to a Lidar
             if (CurrentConnectType > 0) return UrgLidarResult.RET_REOPEN_CANCEL;
             IOtimeout_ms = timeout_ms;
-            System.Net.IPAddress sever_ip;
-            int sever_port;
+            System.Net.IPAddress server_ip;
+            int server_port;
             try
             {
-                sever_ip = System.Net.IPAddress.Parse(ip);
-                sever_port = int.Parse(port);
+                server_ip = System.Net.IPAddress.Parse(ip);
+                server_port = int.Parse(port);
             }
             catch (Exception)
             {
@@ -79,16 +79,16 @@ namespace UrgLidar
             // Ping detection
             try
             {
-                int i_time = PACKETBUF_SIZE;
+                int ping_timeout = 100;
                 System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping();
-                System.Net.NetworkInformation.PingReply reply = pingSender.Send(sever_ip, i_time);
+                System.Net.NetworkInformation.PingReply reply = pingSender.Send(server_ip, ping_timeout);
                 if (reply.Status != System.Net.NetworkInformation.IPStatus.Success) return UrgLidarResult.RET_NET_PING_FAIL;
                 //
                 CurrentConnectType = 2;
                 TcpConnection = new TcpClient();
                 TcpConnection.ReceiveBufferSize = TCPBUF_SIZE;
                 TcpConnection.NoDelay = true;
-                TcpConnection.Connect(sever_ip, sever_port);
+                TcpConnection.Connect(server_ip, server_port);
                 NetStream = TcpConnection.GetStream();  // to transfer the data, a network stream object is needed.
                 NetStream.WriteTimeout = IOtimeout_ms;  // writing time out
             }
@@ -105,8 +105,8 @@ namespace UrgLidar
                 return res;
             }
             //
-            sensorip_comport = sever_ip.ToString();
-            sensorport_combaud = sever_port;
+            sensorip_comport = server_ip.ToString();
+            sensorport_combaud = server_port;
             //
             return UrgLidarResult.RET_SUCCESS;
         }
@@ -353,10 +353,10 @@ namespace UrgLidar
         public void Reset()
         {
             LidarCurrentStatus = UrgLidarStatus.STATUS_TRANSIENT;
-            Thread.Sleep(PACKETBUF_SIZE);
+            Thread.Sleep(100);
             UrgReset();
             LidarCurrentStatus = UrgLidarStatus.STATUS_IDLE;
-            Thread.Sleep(PACKETBUF_SIZE);
+            Thread.Sleep(100);
             UrgLidarResult res = SwitchTimeMode(true);
             res = SynchronizeLidarTime(out int lidar_time, out double host_time);
             res = SwitchTimeMode(false);//
@@ -368,7 +368,7 @@ namespace UrgLidar
             if (res != UrgLidarResult.RET_SUCCESS)
             {
                 LidarCurrentStatus = UrgLidarStatus.STATUS_TRANSIENT;
-                Thread.Sleep(PACKETBUF_SIZE);
+                Thread.Sleep(100);
                 UrgStopMeasurement();
             }
             LidarCurrentStatus = UrgLidarStatus.STATUS_IDLE;
@@ -421,7 +421,7 @@ namespace UrgLidar
             if (LidarCurrentStatus != UrgLidarStatus.STATUS_CONT_SCANNING &&
                 LidarCurrentStatus != UrgLidarStatus.STATUS_LASER_ON) return UrgLidarResult.RET_LIDARSTATUS_BAD;
             LidarCurrentStatus = UrgLidarStatus.STATUS_TRANSIENT;
-            Thread.Sleep(PACKETBUF_SIZE);//
+            Thread.Sleep(100);//
             UrgLidarResult res = UrgStopMeasurement();
             LidarCurrentStatus = UrgLidarStatus.STATUS_IDLE;
             return res;
@@ -462,7 +462,7 @@ namespace UrgLidar
                 return res;
             }
             ////
-            Thread.Sleep(PACKETBUF_SIZE);//
+            Thread.Sleep(100);//
             LidarCurrentStatus = UrgLidarStatus.STATUS_CONT_SCANNING;
             DatumSize = 1;
             if (intensity) DatumSize *= 2;
