@@ -737,11 +737,11 @@ namespace RotaryStage
                 {
                     start = (start + 1) % rs_tracks_len;
                     string line = string.Format("{0}, {1}, {2}, {3}, {4}",
-                        rs_tracks[0, start],
-                        rs_tracks[1, start],
-                        rs_tracks[2, start],
-                        rs_tracks[3, start],
-                        rs_tracks[4, start]);
+                        rs_tracks[track_ts, start],
+                        rs_tracks[track_pos, start],
+                        rs_tracks[track_angle, start],
+                        rs_tracks[track_speed, start],
+                        rs_tracks[track_speedDeg, start]);
                     sw.WriteLine(line);
                 }
                 sw.Close();
@@ -937,7 +937,7 @@ namespace RotaryStage
         {
             uint dat;
             const byte cmd = (byte)'y';
-            return SendCmd(address_pmc, cmd, (uint)GPOBits, out dat);
+            return SendCmd(address_pmc, cmd, GPOBits, out dat);
         }
 
         public RotaryStageResult IORead(out uint GPIOBits)
@@ -1112,10 +1112,7 @@ namespace RotaryStage
 
         public RotaryStageResult SendCmd(int address, byte code, uint param, out byte[] reply, out long ts_0, out long ts_sent, out long ts_received)
         {
-            long fake_ts;  // fake_ts : the returned time stamps is useless in some cases...
-            ts_received = fake_ts = -1;
-            ts_sent = fake_ts;
-            ts_0 = fake_ts;
+            ts_received = ts_sent = ts_0 = -1;  // the returned time stamps is useless in some cases...
             reply = new byte[FRAMESIZE];
 
             if (connect_type == (int)RsConnectType.CONNECT_OFFLINE)

@@ -108,10 +108,9 @@ namespace RotaryStage
         private void DrawAnglePanel(Graphics g) {
             BackColor = SystemColors.Control;
 
-            float x, y, x1, y1, x2, y2;
+            float x1, y1, x2, y2;
 
-            double pi = Math.Atan(1) * 4;
-            double dgrd = 2 * pi / 360.0;        //dgrd:  degree 1度所表示的弧度rad数
+            double dgrd = 2 * Math.PI / 360.0;        //dgrd:  degree 1度所表示的弧度rad数
 
             g.SmoothingMode = SmoothingMode.AntiAlias;
             Color cBG = Color.Black, cCircle = Color.White;

@@ -630,7 +630,7 @@ namespace UrgLidar
         public UrgLidarResult UrgGetTime(out int Lidar_time, out double ts_0, out double ts_sent, out double ts_received)
         {
             Lidar_time = 0;
-            string request = string.Format("TM1\n", 0);
+            string request = "TM1\n";
             UrgLidarResult res = UrgSendCmd(request, out string reply_status, out byte[] reply, out ts_0, out ts_sent, out ts_received);
             if (res != UrgLidarResult.RET_SUCCESS) return res;
             if (reply_status != "00" && reply_status != "99") return UrgLidarResult.RET_REPLY_STATUS_ERROR;
@@ -1005,7 +1005,7 @@ namespace UrgLidar
                     data_length = i;
                     return UrgLidarResult.RET_DECODE_SHORT;
                 }
-                Lidar_data[i] = ((double)CharacterDecode(frameBuf, decode_ibyte, 3)) * 0.001; // [m]
+                Lidar_data[i] = CharacterDecode(frameBuf, decode_ibyte, 3) * 0.001; // [m]
                 decode_ibyte += 3;
             }
             data_length = Lidar_data.Length;
@@ -1046,7 +1046,7 @@ namespace UrgLidar
                     data_length = i;
                     return UrgLidarResult.RET_DECODE_SHORT;
                 }
-                Lidar_data[i] = ((double)CharacterDecode(frameBuf, decode_ibyte, 3)) * 0.001; // [m]
+                Lidar_data[i] = CharacterDecode(frameBuf, decode_ibyte, 3) * 0.001; // [m]
                 decode_ibyte += 3;
                 if (frameBuf[decode_ibyte] != '&')
                 {
@@ -1060,7 +1060,7 @@ namespace UrgLidar
                         data_length = i + 1;
                         return UrgLidarResult.RET_DECODE_SHORT;
                     }
-                    Lidar_data[i + 1] = ((double)CharacterDecode(frameBuf, decode_ibyte, 3)) * 0.001; // [m]
+                    Lidar_data[i + 1] = CharacterDecode(frameBuf, decode_ibyte, 3) * 0.001; // [m]
                     decode_ibyte += 3;
                     if (frameBuf[decode_ibyte] != '&')
                     {
@@ -1074,7 +1074,7 @@ namespace UrgLidar
                             data_length = i + 2;
                             return UrgLidarResult.RET_DECODE_SHORT;
                         }
-                        Lidar_data[i + 2] = ((double)CharacterDecode(frameBuf, decode_ibyte, 3)) * 0.001; // [m]
+                        Lidar_data[i + 2] = CharacterDecode(frameBuf, decode_ibyte, 3) * 0.001; // [m]
                         decode_ibyte += 3;
                     }
                 }
@@ -1117,9 +1117,9 @@ namespace UrgLidar
                     data_length = i;
                     return UrgLidarResult.RET_DECODE_SHORT;
                 }
-                Lidar_data[i] = ((double)CharacterDecode(frameBuf, decode_ibyte, 3)) * 0.001; // [m]
+                Lidar_data[i] = CharacterDecode(frameBuf, decode_ibyte, 3) * 0.001; // [m]
                 decode_ibyte += 3;
-                Lidar_data[i + 1] = ((double)CharacterDecode(frameBuf, decode_ibyte, 3)) * 0.001; // [m]
+                Lidar_data[i + 1] = CharacterDecode(frameBuf, decode_ibyte, 3) * 0.001; // [m]
                 decode_ibyte += 3;
                 if (frameBuf[decode_ibyte] != '&')
                 {
@@ -1133,9 +1133,9 @@ namespace UrgLidar
                         data_length = i + 2;
                         return UrgLidarResult.RET_DECODE_SHORT;
                     }
-                    Lidar_data[i + 2] = ((double)CharacterDecode(frameBuf, decode_ibyte, 3)) * 0.001; // [m]
+                    Lidar_data[i + 2] = CharacterDecode(frameBuf, decode_ibyte, 3) * 0.001; // [m]
                     decode_ibyte += 3;
-                    Lidar_data[i + 3] = ((double)CharacterDecode(frameBuf, decode_ibyte, 3)) * 0.001; // [m]
+                    Lidar_data[i + 3] = CharacterDecode(frameBuf, decode_ibyte, 3) * 0.001; // [m]
                     decode_ibyte += 3;
                     if (frameBuf[decode_ibyte] != '&')
                     {
@@ -1149,9 +1149,9 @@ namespace UrgLidar
                             data_length = i + 4;
                             return UrgLidarResult.RET_DECODE_SHORT;
                         }
-                        Lidar_data[i + 4] = ((double)CharacterDecode(frameBuf, decode_ibyte, 3)) * 0.001; // [m]
+                        Lidar_data[i + 4] = CharacterDecode(frameBuf, decode_ibyte, 3) * 0.001; // [m]
                         decode_ibyte += 3;
-                        Lidar_data[i + 5] = ((double)CharacterDecode(frameBuf, decode_ibyte, 3)) * 0.001; // [m]
+                        Lidar_data[i + 5] = CharacterDecode(frameBuf, decode_ibyte, 3) * 0.001; // [m]
                         decode_ibyte += 3;
                     }
                 }
