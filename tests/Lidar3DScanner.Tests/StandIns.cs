@@ -54,12 +54,13 @@ namespace Lidar3DScanner.Tests
         public static bool Pump(Func<bool> until, int ms = 10000)
         {
             var sw = Stopwatch.StartNew();
-            while (!until() && sw.ElapsedMilliseconds < ms)
+            bool done;
+            while (!(done = until()) && sw.ElapsedMilliseconds < ms)
             {
                 Application.DoEvents();
                 Thread.Sleep(10);
             }
-            return until();
+            return done;
         }
     }
 }
